@@ -1,8 +1,9 @@
 // Stand-in for NinjaTrader 8's indicator base (NinjaTrader.Core.dll): the settings an indicator
 // sets, and the runtime members that the stand-in chart fills while it plays its bars. Runtime
-// members have no public setter, so XmlSerializer leaves them out of an indicator's settings.
+// members are left out of XML, so XmlSerializer saves and restores only an indicator's settings.
 using System;
 using System.Linq;
+using System.Xml.Serialization;
 using NinjaTrader.Cbi;
 using NinjaTrader.Data;
 
@@ -23,8 +24,11 @@ namespace NinjaTrader.NinjaScript.Indicators
         public Gui.Chart.ScaleJustification ScaleJustification { get; set; }
         public bool IsSuspendedWhileInactive { get; set; }
 
+        [XmlIgnore]
         public State State { get; internal set; }
+        [XmlIgnore]
         public Bars[] BarsArray { get; internal set; }
+        [XmlIgnore]
         public int BarsInProgress { get; internal set; }
 
         public Bars Bars

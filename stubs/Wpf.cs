@@ -12,14 +12,14 @@ namespace System.Windows.Media
 {
     public class Brush
     {
+        private bool frozen;
+
         public string Color { get; set; }
 
         public bool CanFreeze
         {
-            get { return !IsFrozen; }
+            get { return !frozen; }
         }
-
-        public bool IsFrozen { get; private set; }
 
         public Brush Clone()
         {
@@ -28,7 +28,7 @@ namespace System.Windows.Media
 
         public void Freeze()
         {
-            IsFrozen = true;
+            frozen = true;
         }
 
         public override string ToString()
