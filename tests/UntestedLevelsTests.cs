@@ -38,9 +38,20 @@ namespace GalveVan.Tests
             return (DateTime.Parse(time, CultureInfo.InvariantCulture), open, high, low, close);
         }
 
+        // Day 1 of ThreeSessions, then the given bars.
+        private static Bar[] AfterDayOne(params Bar[] bars)
+        {
+            return ThreeSessions.Take(4).Concat(bars).ToArray();
+        }
+
+        private static Chart NewChart(Bar[] bars, BarsPeriodType periodType = BarsPeriodType.Minute)
+        {
+            return new Chart(bars, new BarsPeriod { BarsPeriodType = periodType, Value = 1 }, 0.25);
+        }
+
         private static Chart Play(Bar[] bars, Action<UntestedLevels> settings = null, BarsPeriodType periodType = BarsPeriodType.Minute)
         {
-            Chart chart = new Chart(bars, new BarsPeriod { BarsPeriodType = periodType, Value = 1 }, 0.25);
+            Chart chart = NewChart(bars, periodType);
             UntestedLevels indicator = new UntestedLevels();
             chart.AddLicensedIndicator(indicator);
             settings?.Invoke(indicator);
@@ -87,12 +98,10 @@ namespace GalveVan.Tests
         [InlineData(false, "2024-03-05 08:00")]
         public void TestRthOnlyDecidesWhetherABarOutsideTheSessionTestsLevels(bool testRthOnly, string highEnd)
         {
-            Bar[] bars = ThreeSessions.Take(4).Concat(new[]
-            {
+            Bar[] bars = AfterDayOne(
                 B("2024-03-05 08:00", 100, 103.5, 99.5, 100),
                 B("2024-03-05 09:31", 100, 100.5, 100, 100.25),
-                B("2024-03-05 16:00", 100.25, 100.5, 100, 100.25),
-            }).ToArray();
+                B("2024-03-05 16:00", 100.25, 100.5, 100, 100.25));
 
             Chart chart = Play(bars, indicator => indicator.TestRTHOnly = testRthOnly);
 
@@ -123,13 +132,11 @@ namespace GalveVan.Tests
         [InlineData(new[] { 96, 96, 95, 95.5 }, new[] { 95.5, 97, 95.25, 96.75 }, new[] { 96.75, 98.25, 96.5, 98 }, 98, 97)]
         public void RangeGapShrinksAsItFillsAndEndsAtTheBarThatFillsIt(double[] open, double[] part, double[] fill, double top, double bottom)
         {
-            Bar[] bars = ThreeSessions.Take(4).Concat(new[]
-            {
+            Bar[] bars = AfterDayOne(
                 B("2024-03-05 09:31", open[0], open[1], open[2], open[3]),
                 B("2024-03-05 10:00", part[0], part[1], part[2], part[3]),
                 B("2024-03-05 14:00", fill[0], fill[1], fill[2], fill[3]),
-                B("2024-03-05 16:00", fill[3], fill[3], fill[3], fill[3]),
-            }).ToArray();
+                B("2024-03-05 16:00", fill[3], fill[3], fill[3], fill[3]));
 
             Rectangle gap = Drawn<Rectangle>(Play(bars), "UL-Gap-20240305");
 
@@ -146,12 +153,10 @@ namespace GalveVan.Tests
         [Fact]
         public void CloseGapIsDrawnAgainstThePriorCloseUnderItsOwnTag()
         {
-            Bar[] bars = ThreeSessions.Take(4).Concat(new[]
-            {
+            Bar[] bars = AfterDayOne(
                 B("2024-03-05 09:31", 100.5, 101, 100.5, 100.75),
                 B("2024-03-05 11:00", 100.75, 101, 99.5, 100),
-                B("2024-03-05 16:00", 100, 100.5, 99.75, 100.25),
-            }).ToArray();
+                B("2024-03-05 16:00", 100, 100.5, 99.75, 100.25));
 
             Chart chart = Play(bars, indicator => indicator.TrackGapsClose = true);
 
@@ -161,24 +166,21 @@ namespace GalveVan.Tests
             Assert.DoesNotContain(chart.DrawObjects.Keys, tag => tag.StartsWith("UL-Gap-"));
         }
 
-        // Day 1: high 103, low 98, close 98.5. Day 2 gaps up from 103 to 110 and makes high 112,
-        // low 110, close 111.5; day 3 trades through 112 and 111.5 at 12:00.
+        // Day 1 of ThreeSessions, but closing at 98.5: high 103, low 98. Day 2 gaps up from 103 to
+        // 110 and makes high 112, low 110, close 111.5; day 3 trades through 112 and 111.5 at 12:00.
         [Fact]
         public void TextLabelsNameOpenLevelsAndGapsAndLeaveWithTestedOnes()
         {
             CultureInfo.CurrentCulture = new CultureInfo("en-US");
-            Bar[] bars =
+            Bar[] bars = ThreeSessions.Take(3).Concat(new[]
             {
-                B("2024-03-04 09:31", 100, 101, 99.5, 100.5),
-                B("2024-03-04 10:00", 100.5, 103, 100.25, 102.75),
-                B("2024-03-04 12:00", 102.75, 102.75, 98, 98.5),
                 B("2024-03-04 16:00", 98.5, 98.75, 98.25, 98.5),
                 B("2024-03-05 09:31", 110, 111, 110, 110.5),
                 B("2024-03-05 16:00", 110.5, 112, 110.25, 111.5),
                 B("2024-03-06 09:31", 111, 111.25, 110.75, 111),
                 B("2024-03-06 12:00", 111, 112.5, 111, 112),
                 B("2024-03-06 16:00", 112, 112.25, 111.75, 112),
-            };
+            }).ToArray();
 
             Assert.Contains("\tHigh 3/5/2024 112 @ 112.75", Labels(Play(bars.Take(8).ToArray(), indicator => indicator.DrawText = true)));
             Assert.Equal(new[]
@@ -201,7 +203,7 @@ namespace GalveVan.Tests
         public void SettingsAreSavedAndRestoredAsXml()
         {
             UntestedLevels saved = new UntestedLevels();
-            new Chart(ThreeSessions, new BarsPeriod { BarsPeriodType = BarsPeriodType.Minute, Value = 1 }, 0.25).AddLicensedIndicator(saved);
+            NewChart(ThreeSessions).AddLicensedIndicator(saved);
             saved.OpeningTime = new TimeSpan(8, 0, 0);
             saved.CloseTime = new TimeSpan(15, 15, 0);
             saved.GapShade = Brushes.Cyan;
@@ -231,7 +233,7 @@ namespace GalveVan.Tests
         [Fact]
         public void WithoutALicenceTheChartRefusesTheIndicator()
         {
-            Chart chart = new Chart(ThreeSessions, new BarsPeriod { BarsPeriodType = BarsPeriodType.Minute, Value = 1 }, 0.25);
+            Chart chart = NewChart(ThreeSessions);
 
             InvalidOperationException refusal = Assert.Throws<InvalidOperationException>(() => chart.AddIndicator(new UntestedLevels()));
 
