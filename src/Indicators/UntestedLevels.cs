@@ -528,10 +528,10 @@ namespace NinjaTrader.NinjaScript.Indicators.GalveVan
             {
                 if (IsOverlappingVertically(labels[i].YValue, labels[i + 1].YValue, LabelFont.Size))
                 {
-                    double tmp = labels[i + 1].YValue;
+                    double originalY = labels[i + 1].YValue;
                     labels[i + 1].YValue = labels[i].YValue + LabelFont.Size / 4 * LabelSpacingFactor * TickSize;
-                    if (tmp > labels[i + 1].YValue)
-                        labels[i + 1].YValue = tmp;
+                    if (originalY > labels[i + 1].YValue)
+                        labels[i + 1].YValue = originalY;
                 }
             }
 
